@@ -1,0 +1,19 @@
+using System;
+using Android.Webkit;
+
+namespace GameCreator.Droid
+{
+	public sealed class WebViewContentLoadingEventArgs
+	{
+		public WebViewContentLoadingEventArgs (bool success, ClientError errorCode, Uri uri)
+		{
+			IsSuccess = success;
+			WebErrorStatus = errorCode;
+			Uri = uri;
+		}
+
+		public bool IsSuccess { get; protected set; }
+		public Uri Uri { get; protected set; }
+		public ClientError WebErrorStatus { get; protected set; }
+	}
+}
