@@ -77,6 +77,7 @@ namespace GameCreator.Droid
 			if (NavigationCompleted != null)
 				NavigationCompleted (this, new WebViewContentLoadingEventArgs (false, ClientError.FailedSslHandshake, null));
 
+			this.newRequest = false;
 			base.OnReceivedSslError (view, handler, error);
 		}
 

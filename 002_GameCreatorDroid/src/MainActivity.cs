@@ -109,8 +109,9 @@ namespace GameCreator.Droid
 
 				if(!string.IsNullOrWhiteSpace(productId))
 				{
-					int idNum = -1;
-					int.TryParse(productId, out idNum);
+					int idNum;
+					if (!int.TryParse(productId, out idNum))
+						idNum = -1;
 
 					var product = 
 						(from p in MobileHelper.Settings.Products 

@@ -59,14 +59,8 @@ namespace GameCreator.Droid
 
 		private async System.Threading.Tasks.Task GetInventory()
 		{
-			// We are querying test products to test the in-app billing.
-			_products = await _serviceConnection.BillingHandler.QueryInventoryAsync (new List<string> {
-				ReservedTestProductIDs.Purchased,
-				ReservedTestProductIDs.Canceled,
-				ReservedTestProductIDs.Refunded,
-				ReservedTestProductIDs.Unavailable
-
-			}, ItemType.InAppPurchase);
+			_products = await _serviceConnection.BillingHandler.QueryInventoryAsync (
+				MobileHelper.Settings.Products.Select (p => p.AppStoreId).ToList (), ItemType.InAppPurchase);
 
 			if (ProductsLoaded != null)
 				ProductsLoaded ();
@@ -107,6 +101,8 @@ namespace GameCreator.Droid
 
 				_serviceConnection.BillingHandler.OnPurchaseConsumed += BillingHandler_OnPurchaseConsumed;
 				_serviceConnection.BillingHandler.OnPurchaseConsumedError += BillingHandler_OnPurchaseConsumedError;
+				_serviceConnection.BillingHandler.OnUserCanceled += BillingHandler_OnUserCanceled;
+				_serviceConnection.BillingHandler.BuyProductError += BillingHandler_BuyProductError;
 				_serviceConnection.BillingHandler.BuyProduct (_selectedProduct);
 			} else {
 				if(PurchaseCompleted != null)
@@ -119,6 +115,24 @@ namespace GameCreator.Droid
 		}
 
 		private void BillingHandler_OnUserCanceled ()
+		{
+			if (OnResult != null)
+				OnResult ();
+		}
+
+		private void BillingHandler_OnProductPurchasedError (int responseCode, string sku)
+		{
+			if (OnResult != null)
+				OnResult ();
+		}
+
+		private void BillingHandler_OnPurchaseConsumed (string token)
+		{
+			if (OnResult != null)
+				OnResult ();
+		}
+
+		private void BillingHandler_OnPurchaseConsumedError (int responseCode, string token)
 		{
 			if (OnResult != null)
 				OnResult ();
@@ -147,9 +161,8 @@ namespace GameCreator.Droid
 				postData.Add ("redirectUri", validateUri);
 				postData.Add ("skip", "true");
 
-				var webRequest = new HttpWebRequest (uri) {
-					AllowAutoRedirect = true,
-				};
+				var webRequest = (HttpWebRequest) WebRequest.Create (uri);
+				webRequest.AllowAutoRedirect = true;
 
 				var formBody = string.Join ("&", postData.AllKeys.Select (key => key + "=" + Uri.EscapeDataString (postData [key] ?? string.Empty)));
 				var bytes = new ASCIIEncoding ().GetBytes (formBody);

@@ -3,6 +3,8 @@ using Android.Webkit;
 
 namespace GameCreator.Droid
 {
+	public delegate void NavigationCompleted (WebViewClient sender, WebViewContentLoadingEventArgs args);
+
 	public sealed class WebViewContentLoadingEventArgs
 	{
 		public WebViewContentLoadingEventArgs (bool success, ClientError errorCode, Uri uri)
