@@ -109,8 +109,8 @@ namespace GameCreator.Droid
 
 				if(!string.IsNullOrWhiteSpace(productId))
 				{
-					int idNum;
-					if (!int.TryParse(productId, out idNum))
+					int idNum = -1;
+					if(!int.TryParse(productId, out idNum))
 						idNum = -1;
 
 					var product = 

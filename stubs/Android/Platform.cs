@@ -16,7 +16,7 @@ namespace Java.Interop { public class ExportAttribute : Attribute { } }
 
 namespace Android.Runtime
 {
-	public enum JniHandleOwnership { DoNotTransfer, TransferLocalRef, TransferGlobalRef = 4 }
+	public enum JniHandleOwnership { DoNotTransfer, TransferLocalRef, TransferGlobalRef }
 	public class GeneratedEnumAttribute : Attribute { }
 }
 
@@ -180,7 +180,7 @@ namespace Android.Support.V7.App { public class AppCompatActivity : Android.App.
 
 namespace Android.Webkit
 {
-	public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8, FailedSslHandshake = -11, FileNotFound = -14 }
+	public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, FailedSslHandshake = -11, FileNotFound = -14 }
 
 	[AttributeUsage (AttributeTargets.Method)]
 	public class JavascriptInterfaceAttribute : Attribute { }
