@@ -194,7 +194,11 @@ namespace Android.Webkit
 
 	public interface IWebResourceRequest { Android.Net.Uri Url { get; } }
 
-	class WebResourceRequest : IWebResourceRequest { public Android.Net.Uri Url { get; set; } }
+	class WebResourceRequest : IWebResourceRequest
+	{
+		public WebResourceRequest (string url) { Url = Android.Net.Uri.Parse (url); }
+		public Android.Net.Uri Url { get; }
+	}
 
 	public class WebResourceError : Java.Lang.Object
 	{
@@ -255,7 +259,7 @@ namespace Android.Webkit
 		// A link the user follows in the page.
 		public void Tap (string url)
 		{
-			if (!client.ShouldOverrideUrlLoading (this, new WebResourceRequest { Url = Android.Net.Uri.Parse (url) }))
+			if (!client.ShouldOverrideUrlLoading (this, new WebResourceRequest (url)))
 				LoadUrl (url);
 		}
 
@@ -272,7 +276,7 @@ namespace Android.Webkit
 			if (ssl)
 				client.OnReceivedSslError (this, new SslErrorHandler (), new Android.Net.Http.SslError ());
 			else if (error != null)
-				client.OnReceivedError (this, new WebResourceRequest { Url = Android.Net.Uri.Parse (url) }, new WebResourceError (error.Value));
+				client.OnReceivedError (this, new WebResourceRequest (url), new WebResourceError (error.Value));
 			client.OnPageFinished (this, url);
 		});
 	}
