@@ -19,7 +19,7 @@ Phone.Step = () => {
 	if (screen != null && screen != shown)
 		Console.WriteLine (shown = screen);
 };
-var activity = Phone.Start (Assembly.Load ("GameCreatorDroid"));
+var activity = Phone.Start (Assembly.Load ("GameCreator.Droid"));
 
 string line;
 while (!activity.IsFinishing && (line = Console.ReadLine ()) != null) {
