@@ -16,11 +16,11 @@ using Renvitix.Core.Mobile;
 
 namespace GameCreator.Droid
 {
-	public class JavacsriptAppController : Java.Lang.Object
+	public class JavascriptAppController : Java.Lang.Object
 	{
 		MainActivity activity;
 
-		public JavacsriptAppController (MainActivity activity) {
+		public JavascriptAppController (MainActivity activity) {
 			this.activity = activity;
 		}
 
@@ -95,10 +95,10 @@ namespace GameCreator.Droid
 					urlRedirect = new Uri(Uri.UnescapeDataString(redirectMatch.Groups[1].Value));
 				}
 
-				var uritemp = new Uri(MobileHelper.Settings.EntrypointAuthCallback + Uri.EscapeDataString (urlRedirect.ToString()));
+				var callbackUri = new Uri(MobileHelper.Settings.EntrypointAuthCallback + Uri.EscapeDataString (urlRedirect.ToString()));
 
 				activityHandler = glgMgr;
-				glgMgr.SignIn(uritemp);
+				glgMgr.SignIn(callbackUri);
 				ShowLoadingScreen ();
 
 				return true;
@@ -148,7 +148,7 @@ namespace GameCreator.Droid
 			internalView.NavigationCompleted += InternalView_NavigationCompleted;
 			internalWebView = FindViewById<Android.Webkit.WebView> (Resource.Id.webView1);
 			internalWebView.SetWebViewClient (internalView);
-			internalWebView.AddJavascriptInterface(new JavacsriptAppController(this), "GameCreatorAppApi");
+			internalWebView.AddJavascriptInterface(new JavascriptAppController(this), "GameCreatorAppApi");
 
 			internalWebView.LoadUrl ("file:///android_asset/index.html");
 			internalWebView.Settings.DomStorageEnabled = true;

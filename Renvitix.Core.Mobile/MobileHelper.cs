@@ -62,7 +62,7 @@ namespace Renvitix.Core.Mobile
         /// </summary>
         public static bool Intercept(Uri uri)
         {
-            var isInterecepted = false;
+            var isIntercepted = false;
             foreach (var kv in interceptPatterns)
             {
                 // The whole address string is matched, not just its path.
@@ -70,11 +70,11 @@ namespace Renvitix.Core.Mobile
                 var match = kv.Key.Match(path);
                 if (match != null && match.Success && kv.Value(match))
                 {
-                    isInterecepted = true;
+                    isIntercepted = true;
                     break;
                 }
             }
-            return isInterecepted;
+            return isIntercepted;
         }
     }
 }
