@@ -37,7 +37,7 @@ namespace GameCreator.Droid
 			Uri uri = new Uri (url);
 			string host = uri.Host;
 
-			if(MobileHelper.Intercept(new Uri(uri.ToString())))
+			if(MobileHelper.Intercept(uri))
 				return true;
 
 			if (!string.IsNullOrWhiteSpace (host)

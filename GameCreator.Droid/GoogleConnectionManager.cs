@@ -169,14 +169,9 @@ namespace GameCreator.Droid
 
 				GoogleSignInResult result = Auth.GoogleSignInApi.GetSignInResultFromIntent (data);
 				GoogleSignInAccount account = result.SignInAccount;
-				var status = result.Status;
 
 				if (result.IsSuccess) {
-					var id = account.Id;
-					var name = account.DisplayName;
-					var email = account.Email;
 					var idToken = account.IdToken;
-					var serverAuthCode = account.ServerAuthCode;
 
 					var uri = MobileHelper.Settings.VerificationGoogleSignIn.OriginalString;
 

@@ -140,45 +140,43 @@ namespace GameCreator.Droid
 
 		void BillingHandler_OnProductPurchased (int response, Xamarin.InAppBilling.Purchase purchase, string purchaseData, string purchaseSignature)
 		{
-			using (var client = new WebClient ()) {
-				var productId = (from p in MobileHelper.Settings.Products 
-					where p.AppStoreId == purchase.ProductId 
-					select p.RenvitixId).FirstOrDefault();
+			var productId = (from p in MobileHelper.Settings.Products 
+				where p.AppStoreId == purchase.ProductId 
+				select p.RenvitixId).FirstOrDefault();
 
-				var uri = MobileHelper.Settings.EntrypointAuthIW;
-				var validateUri = MobileHelper.Settings.EntrypointValdidatePurchase.OriginalString.Replace("{productId}", productId);
+			var uri = MobileHelper.Settings.EntrypointAuthIW;
+			var validateUri = MobileHelper.Settings.EntrypointValdidatePurchase.OriginalString.Replace("{productId}", productId);
 
-				if (validateUri.Contains ("?"))
-					validateUri += "&";
-				else
-					validateUri += "?";
+			if (validateUri.Contains ("?"))
+				validateUri += "&";
+			else
+				validateUri += "?";
 
-				validateUri += "subscriptionId=" + purchase.OrderId; 
-				validateUri += "&token=" + purchase.PurchaseToken;
-				validateUri += "&packageName=" + purchase.PackageName;
+			validateUri += "subscriptionId=" + purchase.OrderId; 
+			validateUri += "&token=" + purchase.PurchaseToken;
+			validateUri += "&packageName=" + purchase.PackageName;
 
-				var postData = new NameValueCollection ();
-				postData.Add ("redirectUri", validateUri);
-				postData.Add ("skip", "true");
+			var postData = new NameValueCollection ();
+			postData.Add ("redirectUri", validateUri);
+			postData.Add ("skip", "true");
 
-				var webRequest = (HttpWebRequest) WebRequest.Create (uri);
-				webRequest.AllowAutoRedirect = true;
+			var webRequest = (HttpWebRequest) WebRequest.Create (uri);
+			webRequest.AllowAutoRedirect = true;
 
-				var formBody = string.Join ("&", postData.AllKeys.Select (key => key + "=" + Uri.EscapeDataString (postData [key] ?? string.Empty)));
-				var bytes = new ASCIIEncoding ().GetBytes (formBody);
-				webRequest.ContentType = "application/x-www-form-urlencoded";
-				webRequest.ContentLength = bytes.Length;
-				webRequest.Method = "POST";
+			var formBody = string.Join ("&", postData.AllKeys.Select (key => key + "=" + Uri.EscapeDataString (postData [key] ?? string.Empty)));
+			var bytes = new ASCIIEncoding ().GetBytes (formBody);
+			webRequest.ContentType = "application/x-www-form-urlencoded";
+			webRequest.ContentLength = bytes.Length;
+			webRequest.Method = "POST";
 
-				var stream = webRequest.GetRequestStream ();
-				stream.Write (bytes, 0, bytes.Length);
-				stream.Flush ();
-				stream.Close ();
+			var stream = webRequest.GetRequestStream ();
+			stream.Write (bytes, 0, bytes.Length);
+			stream.Flush ();
+			stream.Close ();
 
-				var webResponse = webRequest.GetResponse ();
-				var reader = new System.IO.StreamReader (webResponse.GetResponseStream ());
-				var responseData = reader.ReadToEnd ();
-			}
+			var webResponse = webRequest.GetResponse ();
+			var reader = new System.IO.StreamReader (webResponse.GetResponseStream ());
+			reader.ReadToEnd ();
 
 			if (OnResult != null)
 				OnResult ();

@@ -95,8 +95,7 @@ namespace Android.Gms.Auth.Api.SignIn
 
 		public GoogleSignInResult GetSignInResultFromIntent (Intent data)
 		{
-			var email = data?.GetStringExtra ("account");
-			return new GoogleSignInResult (email == null ? null : new GoogleSignInAccount (email));
+			return new GoogleSignInResult (data?.GetStringExtra ("account") == null ? null : new GoogleSignInAccount ());
 		}
 	}
 
@@ -105,24 +104,17 @@ namespace Android.Gms.Auth.Api.SignIn
 		internal GoogleSignInResult (GoogleSignInAccount account) { SignInAccount = account; }
 		public GoogleSignInAccount SignInAccount { get; }
 		public bool IsSuccess => SignInAccount != null;
-		public int Status => IsSuccess ? 0 : 12501; // success, or sign-in canceled
 	}
 
 	public class GoogleSignInAccount
 	{
 		// Tokens are made for each sign-in.
-		internal GoogleSignInAccount (string email)
+		internal GoogleSignInAccount ()
 		{
-			Email = email;
-			DisplayName = email.Split ('@') [0];
-			Id = ((uint)email.GetHashCode ()).ToString ();
 			IdToken = Guid.NewGuid ().ToString ("N");
 			ServerAuthCode = Guid.NewGuid ().ToString ("N");
 		}
 
-		public string Id { get; }
-		public string DisplayName { get; }
-		public string Email { get; }
 		public string IdToken { get; }
 		public string ServerAuthCode { get; }
 	}
