@@ -14,8 +14,8 @@ namespace GameCreator.Droid
 			Uri = uri;
 		}
 
-		public bool IsSuccess { get; protected set; }
-		public Uri Uri { get; protected set; }
-		public ClientError WebErrorStatus { get; protected set; }
+		public bool IsSuccess { get; private set; }
+		public Uri Uri { get; private set; }
+		public ClientError WebErrorStatus { get; private set; }
 	}
 }

@@ -66,8 +66,8 @@ namespace Renvitix.Core.Mobile
             foreach (var kv in interceptPatterns)
             {
                 // The whole address string is matched, not just its path.
-                var path = uri.ToString();
-                var match = kv.Key.Match(path);
+                var url = uri.ToString();
+                var match = kv.Key.Match(url);
                 if (match != null && match.Success && kv.Value(match))
                 {
                     isIntercepted = true;
